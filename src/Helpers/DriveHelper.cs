@@ -248,7 +248,7 @@ namespace Selridor.BareMachineRecovery.Helpers
             if (string.IsNullOrEmpty(letterToSet)) continue;
             if (letterToSet.Equals("remove", StringComparison.InvariantCultureIgnoreCase))
             {
-              if (!RemoveDriveLetter(DiskWithTargetLetter.DriveLetter)) continue;
+              if (!RemoveDriveLetter(FormatDriveLetter(DiskWithTargetLetter.DriveLetter))) continue;
             }
             else
             {
