@@ -120,35 +120,33 @@ namespace Alphaleonis.Win32.Filesystem
         public string PrintName { get; internal set; }
     }
 
-    public class FileInfo
+    public abstract class FileSystemInfo
     {
         private readonly string _path;
 
-        public FileInfo(string path)
+        protected FileSystemInfo(string path)
         {
             _path = Machine.MapPath(path);
         }
 
         public FileAttributes Attributes
         {
-            get => new IO.FileInfo(_path).Attributes;
-            set => new IO.FileInfo(_path).Attributes = value;
+            get => IO.File.GetAttributes(_path);
+            set => IO.File.SetAttributes(_path, value);
         }
     }
 
-    public class DirectoryInfo
+    public class FileInfo : FileSystemInfo
     {
-        private readonly string _path;
-
-        public DirectoryInfo(string path)
+        public FileInfo(string path) : base(path)
         {
-            _path = Machine.MapPath(path);
         }
+    }
 
-        public FileAttributes Attributes
+    public class DirectoryInfo : FileSystemInfo
+    {
+        public DirectoryInfo(string path) : base(path)
         {
-            get => new IO.DirectoryInfo(_path).Attributes;
-            set => new IO.DirectoryInfo(_path).Attributes = value;
         }
     }
 }

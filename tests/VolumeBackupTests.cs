@@ -32,6 +32,7 @@ namespace Selridor.BareMachineRecovery.Tests
             using var machine = new StandInMachine();
             string target = Directory.CreateDirectory(machine["backup"]).FullName;
             string copy = Path.Combine(target, "volume");
+            File.SetAttributes(machine["C:/Docs/Sub/deep.txt"], FileAttributes.ReadOnly);
             // Files of the fresh machine must be older than the backup's start, which counts in seconds.
             Thread.Sleep(1100);
 
@@ -40,6 +41,7 @@ namespace Selridor.BareMachineRecovery.Tests
             first.ExportReparsePoint(Path.Combine(target, "links.json"));
 
             Assert.Equal(File.ReadAllText(machine["C:/Docs/Sub/deep.txt"]), File.ReadAllText(Path.Combine(copy, "Docs/Sub/deep.txt")));
+            Assert.True(File.GetAttributes(Path.Combine(copy, "Docs/Sub/deep.txt")).HasFlag(FileAttributes.ReadOnly));
             Assert.Equal(new[] { "Docs", "boot.ini", "notes.txt" },
                 Directory.GetFileSystemEntries(copy).Select(Path.GetFileName).OrderBy(n => n, StringComparer.Ordinal));
             var record = LoadRecord(target);
