@@ -77,6 +77,10 @@ namespace Selridor.BareMachineRecovery.Tests
 
             Assert.Equal("C:", Volume(DataVolume).DriveLetter);
             Assert.Null(Volume(SystemVolume).DriveLetter);
+
+            // A volume with no letter takes the backed-up one.
+            DriveHelper.SetDriveLetter(new WmiVolumeInfo { DriveLetter = "E:" }, Volume(SystemVolume));
+            Assert.Equal("E:", Volume(SystemVolume).DriveLetter);
         }
 
         [Fact]
@@ -121,8 +125,11 @@ namespace Selridor.BareMachineRecovery.Tests
         public void RefusedOrUnknownFormatChangesNothing()
         {
             using var machine = new StandInMachine();
-            Assert.True(DriveHelper.FormatDrive(DataVolume, "HPFS", 4096, "", false));
-            Assert.True(DriveHelper.FormatDrive(DataVolume, "NTFS", 256, "", false));
+            Assert.False(DriveHelper.FormatDrive(DataVolume, "HPFS", 4096, "", false));
+            Assert.False(DriveHelper.FormatDrive(DataVolume, "NTFS", 256, "", false));
+            // Reformatting with the volume's own settings, a cluster size WMI refuses.
+            File.AppendAllText(machine["Volume{6f1c2a10-0000-4000-8000-000000000002}.ini"], "BlockSize=131072\n");
+            Assert.False(DriveHelper.FormatDrive(DataVolume));
             Assert.False(DriveHelper.FormatDrive(@"\\?\Volume{00000000-0000-0000-0000-000000000000}\", "NTFS", 4096, "", false));
 
             Assert.True(File.Exists(machine["D:/data.txt"]));

@@ -64,7 +64,7 @@ namespace Selridor.BareMachineRecovery.Helpers
 
     /// <summary>
     /// Reformats the matching volume with its current file system, cluster size, label and
-    /// compression flag; the WMI return code is ignored, so true only means the volume was found.
+    /// compression flag; true only when the volume was found and WMI's Format returned 0.
     /// </summary>
     public static bool FormatDrive(string volumeGuidPath)
     {
@@ -87,11 +87,11 @@ namespace Selridor.BareMachineRecovery.Helpers
           }
           bool enableCompression = (bool)volume["Compressed"];
 
-          volume.InvokeMethod(
+          UInt32 result = (UInt32)volume.InvokeMethod(
             "Format",
             new object[] { fileSystem, quickFormat, clusterSize, label, enableCompression }
             );
-          return true;
+          return result == 0;
         }
       }
       return false;
@@ -132,8 +132,8 @@ namespace Selridor.BareMachineRecovery.Helpers
           {
             result = CmdFormat(v, fileSystem, clusterSize, quickFormat, labelToSet, compression);
           }
-          // Both branches return true once the volume is found; the result only decides whether
-          // IsReady is called on the refreshed volume info.
+          // The result is what the caller gets; it also decides whether IsReady is called on the
+          // refreshed volume info.
           if (result)
           {
             var volInfo = PhysicalDriveInfoHelper.GetVolumeInfo().FirstOrDefault(
@@ -145,7 +145,7 @@ namespace Selridor.BareMachineRecovery.Helpers
               return true;
             }
           }
-          return true;
+          return result;
         }
       }
       Console.WriteLine("Volume not found");
@@ -270,10 +270,13 @@ namespace Selridor.BareMachineRecovery.Helpers
             }
           }
 
-          var targetFormatedLetter = FormatDriveLetter(targetVolume.DriveLetter);
           var backupFormatedLetter = FormatDriveLetter(backupedVolume.DriveLetter);
 
-          if (ChangeDriveLetter(targetFormatedLetter, backupFormatedLetter))
+          // A target with no letter has nothing to change, so the backed-up letter is mounted on it.
+          bool letterSet = string.IsNullOrEmpty(targetVolume.DriveLetter)
+            ? NativeMethods.SetVolumeMountPoint(backupFormatedLetter, targetVolume.DeviceID)
+            : ChangeDriveLetter(FormatDriveLetter(targetVolume.DriveLetter), backupFormatedLetter);
+          if (letterSet)
           {
             // The volume list is read again so that the caller's targetVolume shows the letter
             // that was just assigned.
