@@ -15,16 +15,19 @@ namespace Selridor.BareMachineRecovery.Tests
         {
             using var machine = new StandInMachine();
             string volume = machine["C:"];
-            string report = Path.Combine(volume, "Docs", "report.txt");
+            // A folder whose path has a space in it.
+            string docs = Path.Combine(volume, "My Docs");
+            Directory.Move(Path.Combine(volume, "Docs"), docs);
+            string report = Path.Combine(docs, "report.txt");
             File.SetUnixFileMode(report, UnixFileMode.UserRead | UnixFileMode.UserWrite);
 
-            IcaclsHelper.SaveFileAccessPermisions(Path.Combine(volume, "Docs"), volume, "acl.txt");
+            IcaclsHelper.SaveFileAccessPermisions(docs, docs, "acl.txt");
             File.SetUnixFileMode(report, UnixFileMode.OtherExecute);
-            File.SetUnixFileMode(Path.Combine(volume, "Docs"), UnixFileMode.UserRead);
-            IcaclsHelper.RestoreFileAccessPermisions(volume, volume, "acl.txt");
+            File.SetUnixFileMode(docs, UnixFileMode.UserRead);
+            IcaclsHelper.RestoreFileAccessPermisions(docs, docs, "acl.txt");
 
             Assert.Equal(UnixFileMode.UserRead | UnixFileMode.UserWrite, File.GetUnixFileMode(report));
-            Assert.True(File.GetUnixFileMode(Path.Combine(volume, "Docs")).HasFlag(UnixFileMode.UserExecute));
+            Assert.True(File.GetUnixFileMode(docs).HasFlag(UnixFileMode.UserExecute));
         }
     }
 }

@@ -8,13 +8,15 @@ namespace Selridor.BareMachineRecovery.Helpers
     {
       Console.WriteLine("Start Restore File Access Permisions");
 
-      // Unlike save, the path is not quoted here, so a path with spaces splits into several
-      // arguments.
-      string args = path + " /restore " + accessControlFileName + " /t /c /q /l";
+      // Each argument is passed on its own, so a path with spaces stays one argument.
+      string[] args = { path, "/restore", accessControlFileName, "/t", "/c", "/q", "/l" };
 
-      var console = GetConsole(WorkingDir);
+      using var console = GetConsole(WorkingDir);
 
-      console.StartInfo.Arguments = args;
+      foreach (var arg in args)
+      {
+        console.StartInfo.ArgumentList.Add(arg);
+      }
       console.Start();
       // All output is read before WaitForExit; waiting first could block once the redirected
       // output buffer fills.
@@ -30,11 +32,14 @@ namespace Selridor.BareMachineRecovery.Helpers
     {
       Console.WriteLine("Start Save File Access Permisions");
 
-      string args = "\"" + path + "\" /save " + accessControlFileName + " /t /c /q /l";
+      string[] args = { path, "/save", accessControlFileName, "/t", "/c", "/q", "/l" };
 
-      var console = GetConsole(WorkingDir);
+      using var console = GetConsole(WorkingDir);
 
-      console.StartInfo.Arguments = args;
+      foreach (var arg in args)
+      {
+        console.StartInfo.ArgumentList.Add(arg);
+      }
       console.Start();
       using (var consOutput = console.StandardOutput)
       {

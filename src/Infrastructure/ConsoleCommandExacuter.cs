@@ -11,7 +11,7 @@ namespace Selridor.BareMachineRecovery.Infrastructure
         /// </summary>
         public static void Execute(string fileName, string command)
         {
-            var process = new Process()
+            using var process = new Process()
             {
                 StartInfo =
                 {
