@@ -35,6 +35,8 @@ namespace Selridor.BareMachineRecovery.Tests
             Assert.Equal(0, mbr.Position);
             Assert.Equal(DiskStart(machine, 1, 512), mbr.ToArray());
             Assert.Throws<ArgumentException>(() => PartitionTableExporter.BackupAllPartitionsTabels(machine["missing"]));
+            Assert.Throws<DirectoryNotFoundException>(() => PartitionTableExporter.ExportGPTToFile(0, machine["missing"]));
+            Assert.Throws<DirectoryNotFoundException>(() => PartitionTableExporter.ExportMBRToFile(1, machine["missing"]));
         }
 
         [Fact]
@@ -57,14 +59,18 @@ namespace Selridor.BareMachineRecovery.Tests
         }
 
         [Fact]
-        public void WritingToAMissingDiskFailsOnlyInTheBytesForm()
+        public void WritingToAMissingOrFailingDiskFailsInBothForms()
         {
             using var machine = new StandInMachine();
-            File.WriteAllBytes(machine["table.img"], new byte[512]);
+            File.WriteAllBytes(machine["table.img"], new byte[17408]);
 
             Assert.Throws<IOException>(() => PartitionRecovery.WriteToDisk(@"\\.\PhysicalDrive7", new byte[512]));
-            PartitionRecovery.WriteToDisk(@"\\.\PhysicalDrive7", machine["table.img"]);
+            Assert.Throws<IOException>(() => PartitionRecovery.WriteToDisk(@"\\.\PhysicalDrive7", machine["table.img"]));
             Assert.False(File.Exists(machine["PhysicalDrive7"]));
+
+            // A disk whose every write fails.
+            File.CreateSymbolicLink(machine["PhysicalDrive8"], "/dev/full");
+            Assert.Throws<IOException>(() => PartitionRecovery.WriteToDisk(@"\\.\PhysicalDrive8", machine["table.img"]));
         }
     }
 }

@@ -25,8 +25,7 @@ namespace Selridor.BareMachineRecovery.Infrastructure
         {
             List<HardDrive> hardDrives = PhysicalDriveInfoHelper.GetHardDrives();
             HardDrive target = hardDrives.FirstOrDefault(h => h.Index == targetDiskNumber);
-            // If no drive has the given index, target is null and this line throws a
-            // NullReferenceException before anything is written.
+            if (target == null) throw new ArgumentException($"No disk with number {targetDiskNumber}");
             WriteToDisk(target.Name, partitionTableFilePath);
         }
 
@@ -35,6 +34,7 @@ namespace Selridor.BareMachineRecovery.Infrastructure
             List<HardDrive> hardDrives = PhysicalDriveInfoHelper.GetHardDrives();
 
             HardDrive target = hardDrives.FirstOrDefault(h => h.Index == targetDiskNumber);
+            if (target == null) throw new ArgumentException($"No disk with number {targetDiskNumber}");
 
             WriteToDisk(target.Name, partitionTable);
         }
@@ -51,8 +51,6 @@ namespace Selridor.BareMachineRecovery.Infrastructure
             {
                 if (fileHandle.IsInvalid)
                 {
-                    // This overload throws on a bad handle, while the file-path overload only
-                    // prints and returns.
                     throw new IOException("Invalid Handle on at");
                 }
 
@@ -65,8 +63,7 @@ namespace Selridor.BareMachineRecovery.Infrastructure
         }
 
         /// <summary>
-        /// Unlike the byte-array overload, write failures here are printed and swallowed, so
-        /// callers cannot tell whether the restore succeeded.
+        /// Like the byte-array overload, a bad handle or a failed write reaches the caller.
         /// </summary>
         public static void WriteToDisk(string physicalDriveName, string sourceFilePath)
         {
@@ -75,7 +72,7 @@ namespace Selridor.BareMachineRecovery.Infrastructure
                 if (fileHandle.IsInvalid)
                 {
                     Console.WriteLine($"Invalid Handle");
-                    return;
+                    throw new IOException("Invalid Handle");
                 }
 
                 using (FileStream fileStream = new FileStream(fileHandle, FileAccess.Write))
@@ -92,6 +89,7 @@ namespace Selridor.BareMachineRecovery.Infrastructure
                     catch(Exception ex)
                     {
                         Console.WriteLine(ex.Message);
+                        throw;
                     }
                 }
             }

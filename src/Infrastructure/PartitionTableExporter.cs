@@ -84,6 +84,7 @@ namespace Selridor.BareMachineRecovery.Infrastructure
                 catch (Exception ex)
                 {
                     Console.WriteLine(ex.Message);
+                    throw;
                 }
             }
         }
@@ -94,8 +95,7 @@ namespace Selridor.BareMachineRecovery.Infrastructure
         public static MemoryStream ExportGPTToStream(uint driveNumber)
         {
             string driveToRead = $@"\\.\PhysicalDrive{driveNumber}";
-            // This method has no try block, so open or read failures reach the caller, unlike the
-            // file exporters.
+            // Open or read failures reach the caller, as they do from the file exporters.
             using (FileStream fileStreamToRead = new FileStream(
                             NativeMethods.CreateFile(driveToRead, FileAccess.Read, FileShare.ReadWrite, IntPtr.Zero, FileMode.Open, FileAttributes.Normal, IntPtr.Zero),
                             FileAccess.Read))
@@ -146,6 +146,7 @@ namespace Selridor.BareMachineRecovery.Infrastructure
                 catch (Exception ex)
                 {
                     Console.WriteLine(ex.Message);
+                    throw;
                 }
             }
         }
