@@ -53,7 +53,18 @@ namespace Alphaleonis.Win32.Filesystem
     {
         public static bool Exists(string path) => IO.File.Exists(Machine.MapPath(path));
 
-        public static void Delete(string path) => IO.File.Delete(Machine.MapPath(path));
+        public static void Delete(string path) => Delete(path, false);
+
+        // As on Windows, a read-only file is refused unless ignoreReadOnly is set.
+        public static void Delete(string path, bool ignoreReadOnly)
+        {
+            string p = Machine.MapPath(path);
+            if (!ignoreReadOnly && IO.File.Exists(p) && IO.File.GetAttributes(p).HasFlag(FileAttributes.ReadOnly))
+            {
+                throw new UnauthorizedAccessException("Access to the path '" + path + "' is denied.");
+            }
+            IO.File.Delete(p);
+        }
 
         public static FileStream Create(string path) => IO.File.Create(Machine.MapPath(path));
 

@@ -33,6 +33,7 @@ namespace Selridor.BareMachineRecovery.Tests
             string target = Directory.CreateDirectory(machine["backup"]).FullName;
             string copy = Path.Combine(target, "volume");
             File.SetAttributes(machine["C:/Docs/Sub/deep.txt"], FileAttributes.ReadOnly);
+            File.SetAttributes(machine["C:/Docs/report.txt"], FileAttributes.ReadOnly);
             // Files of the fresh machine must be older than the backup's start, which counts in seconds.
             Thread.Sleep(1100);
 
@@ -56,13 +57,19 @@ namespace Selridor.BareMachineRecovery.Tests
             File.WriteAllText(Path.Combine(copy, "boot.ini"), "left alone");
             File.AppendAllText(machine["C:/notes.txt"], "changed");
             File.WriteAllText(machine["C:/Docs/new.txt"], "new");
+            File.AppendAllText(machine["C:/Docs/Sub/deep.txt"], "changed");
             File.Delete(machine["C:/Docs/report.txt"]);
+            // A key with a leading backslash still names a copy inside the backup.
+            record.ElementsSet.Add(@"\Docs\old.txt", 0);
+            File.WriteAllText(Path.Combine(copy, "Docs/old.txt"), "old");
             new VolumeBackup(SystemVolume(), target, record).CopyVolumeFilesByVss(false);
 
             Assert.Equal("left alone", File.ReadAllText(Path.Combine(copy, "boot.ini")));
             Assert.Equal(File.ReadAllText(machine["C:/notes.txt"]), File.ReadAllText(Path.Combine(copy, "notes.txt")));
             Assert.Equal("new", File.ReadAllText(Path.Combine(copy, "Docs/new.txt")));
+            Assert.Equal(File.ReadAllText(machine["C:/Docs/Sub/deep.txt"]), File.ReadAllText(Path.Combine(copy, "Docs/Sub/deep.txt")));
             Assert.False(File.Exists(Path.Combine(copy, "Docs/report.txt")));
+            Assert.False(File.Exists(Path.Combine(copy, "Docs/old.txt")));
             Assert.DoesNotContain(@"Docs\report.txt", LoadRecord(target).ElementsSet.Keys);
         }
 

@@ -192,7 +192,7 @@ namespace Selridor.BareMachineRecovery.Infrastructure
 
         /// <summary>
         /// Full-copy walk used when there is no usable previous record. Any failure in a folder
-        /// silently skips that folder and everything below it.
+        /// is printed and skips that folder and everything below it; the next run copies them as new.
         /// </summary>
         private void CopyDir(string snapshotFolderPath, string targetPath)
         {
@@ -235,6 +235,8 @@ namespace Selridor.BareMachineRecovery.Infrastructure
             }
             catch (Exception e)
             {
+                Console.WriteLine(snapshotFolderPath);
+                Console.WriteLine(e.Message);
             }
         }
 
@@ -312,11 +314,11 @@ namespace Selridor.BareMachineRecovery.Infrastructure
                     fileInfo.LastModified > _lastBackupInfo.LastBackupDateTime ||
                     fileInfo.Created > _lastBackupInfo.LastBackupDateTime)
                 {
-                    // The old copy is deleted first because creating over an existing file that
-                    // carries hidden or read-only attributes fails.
+                    // The old copy is deleted first, read-only or not, because creating over an
+                    // existing file that carries hidden or read-only attributes fails.
                     if (Alph.File.Exists(fileTargetPath))
                     {
-                        Alph.File.Delete(fileTargetPath);
+                        Alph.File.Delete(fileTargetPath, true);
                     }
                     CopyFile(filePath, fileTargetPath, fileInfo);
                 }
@@ -377,6 +379,18 @@ namespace Selridor.BareMachineRecovery.Infrastructure
             }
             catch (Exception e)
             {
+                // A folder that cannot be walked keeps its entries, and those below it, from the
+                // previous record, so RemoveDeletedFiles does not take its copies for deleted ones.
+                Console.WriteLine(snapShotfolderPath);
+                Console.WriteLine(e.Message);
+                var relativePath = snapShotfolderPath.Remove(0, _snapShotPath.Length);
+                foreach (var element in _lastBackupInfo.ElementsSet)
+                {
+                    if (element.Key == relativePath || element.Key.StartsWith(relativePath + "\\"))
+                    {
+                        _currentBackupInfo.ElementsSet.TryAdd(element.Key, element.Value);
+                    }
+                }
             }
         }
 
@@ -395,10 +409,11 @@ namespace Selridor.BareMachineRecovery.Infrastructure
                 {
                     Console.WriteLine("To Delete: " + deletedElement);
 
-                    var pathToDelete = Alph.Path.Combine(_targetBackupPath, deletedElement.Key);
+                    // A key with a leading backslash would make Combine return it as a rooted path.
+                    var pathToDelete = Alph.Path.Combine(_targetBackupPath, deletedElement.Key.TrimStart('\\'));
                     if (Alph.File.Exists(pathToDelete))
                     {
-                        Alph.File.Delete(pathToDelete);
+                        Alph.File.Delete(pathToDelete, true);
                     }
                     else if (Alph.Directory.Exists(pathToDelete))
                     {
