@@ -120,20 +120,26 @@ namespace Selridor.BareMachineRecovery.Helpers
                 // more than one extent, the call fails, and only the disk of the first extent is
                 // ever returned.
                 uint diskExtentSize = (uint)Marshal.SizeOf(diskExtents);
-                // This native buffer is never released on any path, including when an exception is
-                // thrown.
+                // The native buffer is released on every path, including when an exception is thrown.
                 IntPtr pDiskExtent = Marshal.AllocHGlobal((int)diskExtentSize);
                 uint bytesReturned = 0;
 
-                if (!NativeMethods.DeviceIoControl(
-                    driveHandle, IOCTL_VOLUME_GET_VOLUME_DISK_EXTENTS,
-                    IntPtr.Zero, 0, pDiskExtent, diskExtentSize, ref bytesReturned, IntPtr.Zero))
+                try
                 {
-                    throw new ArgumentException("DeviceIoControl failure");
-                }
+                    if (!NativeMethods.DeviceIoControl(
+                        driveHandle, IOCTL_VOLUME_GET_VOLUME_DISK_EXTENTS,
+                        IntPtr.Zero, 0, pDiskExtent, diskExtentSize, ref bytesReturned, IntPtr.Zero))
+                    {
+                        throw new ArgumentException("DeviceIoControl failure");
+                    }
 
-                Marshal.PtrToStructure(pDiskExtent, diskExtents);
-                return diskExtents.Extents.DiskNumber;
+                    Marshal.PtrToStructure(pDiskExtent, diskExtents);
+                    return diskExtents.Extents.DiskNumber;
+                }
+                finally
+                {
+                    Marshal.FreeHGlobal(pDiskExtent);
+                }
             }
         }
 
@@ -161,16 +167,23 @@ namespace Selridor.BareMachineRecovery.Helpers
                 IntPtr pDiskExtent = Marshal.AllocHGlobal((int)diskExtentSize);
                 uint bytesReturned = 0;
 
-                if (!NativeMethods.DeviceIoControl(
-                    driveHandle, IOCTL_VOLUME_GET_VOLUME_DISK_EXTENTS,
-                    IntPtr.Zero, 0, pDiskExtent, diskExtentSize, ref bytesReturned, IntPtr.Zero))
-
+                try
                 {
-                    throw new ArgumentException("DeviceIoControl failure");
-                }
+                    if (!NativeMethods.DeviceIoControl(
+                        driveHandle, IOCTL_VOLUME_GET_VOLUME_DISK_EXTENTS,
+                        IntPtr.Zero, 0, pDiskExtent, diskExtentSize, ref bytesReturned, IntPtr.Zero))
 
-                Marshal.PtrToStructure(pDiskExtent, diskExtents);
-                return diskExtents.Extents.DiskNumber;
+                    {
+                        throw new ArgumentException("DeviceIoControl failure");
+                    }
+
+                    Marshal.PtrToStructure(pDiskExtent, diskExtents);
+                    return diskExtents.Extents.DiskNumber;
+                }
+                finally
+                {
+                    Marshal.FreeHGlobal(pDiskExtent);
+                }
             }
         }
 
