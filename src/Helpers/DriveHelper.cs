@@ -111,8 +111,6 @@ namespace Selridor.BareMachineRecovery.Helpers
       string labelToSet = "";
       if (volumeLabel != null) labelToSet = volumeLabel;
 
-      bool compression = compressed;
-
       ManagementObjectSearcher q = new ManagementObjectSearcher("SELECT * FROM Win32_Volume");
       var volumes = q.Get();
       foreach (ManagementObject v in volumes)
@@ -126,11 +124,11 @@ namespace Selridor.BareMachineRecovery.Helpers
           // command-line formatter instead of the WMI Format method.
           if ((v["Capacity"] != null) && ((UInt64)v["Capacity"] > 0))
           {
-            result = WmiFormat(v, fileSystem, clusterSize, quickFormat, labelToSet, compression);
+            result = WmiFormat(v, fileSystem, clusterSize, quickFormat, labelToSet, compressed);
           }
           else
           {
-            result = CmdFormat(v, fileSystem, clusterSize, quickFormat, labelToSet, compression);
+            result = CmdFormat(v, fileSystem, clusterSize, quickFormat, labelToSet, compressed);
           }
           // The result is what the caller gets; it also decides whether IsReady is called on the
           // refreshed volume info.
@@ -160,7 +158,7 @@ namespace Selridor.BareMachineRecovery.Helpers
     {
       var volumes = PhysicalDriveInfoHelper.GetVolumeInfo();
 
-      for (int i = (int)'Z'; i > (int)'A'; i--)
+      for (int i = 'Z'; i > 'A'; i--)
       {
         char letter = (char)i;
         string diskLetter = letter + ":";
@@ -293,11 +291,11 @@ namespace Selridor.BareMachineRecovery.Helpers
     {
       var result = NativeMethods.SetVolumeLabel(VolumeGuidPath, newLabel);
       // The last Win32 error is read right after the call, before any other call can overwrite it.
-      var resultLap = Marshal.GetLastWin32Error();
+      var lastError = Marshal.GetLastWin32Error();
 
       if (!result)
       {
-        Console.WriteLine(result.ToString() + " " + resultLap);
+        Console.WriteLine(result.ToString() + " " + lastError);
       }
     }
 
@@ -310,9 +308,9 @@ namespace Selridor.BareMachineRecovery.Helpers
       try
       {
         var targetDriveGuid = wmi_volume["DeviceID"].ToString();
-        var targetDriveLetter = (string)null;
+        string targetDriveLetter = null;
         if (wmi_volume["DriveLetter"] != null) targetDriveLetter = wmi_volume["DriveLetter"].ToString();
-        var freeletter = (string)null;
+        string freeletter = null;
         if (string.IsNullOrEmpty(targetDriveLetter))
         {
           freeletter = GetFreeDiskLetter();
@@ -324,7 +322,7 @@ namespace Selridor.BareMachineRecovery.Helpers
         // early.
         if (!string.IsNullOrEmpty(label)) arg += string.Format(" /V:\"{0}\"", label.Replace("\"", ""));
         // /C is only added for NTFS, the one file system here that gets the compression switch.
-        if ((fileSystem.Equals("NTFS", StringComparison.InvariantCultureIgnoreCase)) & (enableCompression)) arg += " /C";
+        if (fileSystem.Equals("NTFS", StringComparison.InvariantCultureIgnoreCase) && enableCompression) arg += " /C";
         ConsoleCommandExacuter.Execute("cmd.exe", arg);
         if (!string.IsNullOrEmpty(freeletter))
         {
