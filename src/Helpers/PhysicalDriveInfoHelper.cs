@@ -107,7 +107,7 @@ namespace Selridor.BareMachineRecovery.Helpers
             // \\.\C:. The trailing backslash has to go, because with it the path would name the
             // root directory rather than the volume.
             string testName = "\\\\.\\" + strippedName;
-            using (var driveHandle = NativeMethods.CreateFile(testName, GENERIC_READ, (int)FileShare.Read | FILE_SHARE_WRITE, IntPtr.Zero, OPEN_EXISTING, 0, IntPtr.Zero))
+            using (var driveHandle = NativeMethods.CreateFile(testName, GENERIC_READ, FILE_SHARE_READ | FILE_SHARE_WRITE, IntPtr.Zero, OPEN_EXISTING, 0, IntPtr.Zero))
             {
                 if (driveHandle.IsInvalid)
                 {
@@ -153,12 +153,11 @@ namespace Selridor.BareMachineRecovery.Helpers
             }
 
             //For existing drives
-            string testName = volumeGuid;
-            using (var driveHandle = NativeMethods.CreateFile(testName, GENERIC_READ, (int)FileShare.Read | FILE_SHARE_WRITE, IntPtr.Zero, OPEN_EXISTING, 0, IntPtr.Zero))
+            using (var driveHandle = NativeMethods.CreateFile(volumeGuid, GENERIC_READ, FILE_SHARE_READ | FILE_SHARE_WRITE, IntPtr.Zero, OPEN_EXISTING, 0, IntPtr.Zero))
             {
                 if (driveHandle.IsInvalid)
                 {
-                    System.Console.WriteLine(testName + " not valid");
+                    System.Console.WriteLine(volumeGuid + " not valid");
                     throw new ArgumentException("Invalide file handle");
                 }
 
@@ -211,9 +210,9 @@ namespace Selridor.BareMachineRecovery.Helpers
         public static List<HardDrive> GetHardDrives()
         {
             List<HardDrive> hardDrives = new List<HardDrive>();
-            using (ManagementObjectSearcher objOSDetails = new ManagementObjectSearcher(new WqlObjectQuery("SELECT * FROM Win32_DiskDrive")))
+            using (ManagementObjectSearcher objSearcher = new ManagementObjectSearcher(new WqlObjectQuery("SELECT * FROM Win32_DiskDrive")))
             {
-                foreach (ManagementObject objMgmt in objOSDetails.Get().OfType<ManagementObject>())
+                foreach (ManagementObject objMgmt in objSearcher.Get().OfType<ManagementObject>())
                 {
                     var hd = new HardDrive();
                     if (objMgmt["BytesPerSector"] != null) { hd.BytesPerSector = (UInt32)objMgmt["BytesPerSector"]; }
@@ -362,9 +361,9 @@ namespace Selridor.BareMachineRecovery.Helpers
         public static List<WmiVolumeInfo> GetVolumeInfo()
         {
             List<WmiVolumeInfo> volumes = new List<WmiVolumeInfo>();
-            using (ManagementObjectSearcher objOSDetails = new ManagementObjectSearcher(new WqlObjectQuery("SELECT * FROM Win32_Volume")))
+            using (ManagementObjectSearcher objSearcher = new ManagementObjectSearcher(new WqlObjectQuery("SELECT * FROM Win32_Volume")))
             {
-                foreach (ManagementObject objMgmt in objOSDetails.Get().OfType<ManagementObject>())
+                foreach (ManagementObject objMgmt in objSearcher.Get().OfType<ManagementObject>())
                 {
                     var info = new WmiVolumeInfo();
                     if (objMgmt["Access"] != null) { info.Access = (UInt32)objMgmt["Access"]; }
@@ -564,7 +563,7 @@ namespace Selridor.BareMachineRecovery.Helpers
 
             // The handle is opened for reading while sharing read and write with others, so disks
             // already in use by the system can still be queried.
-            using (SafeFileHandle driveHandle = NativeMethods.CreateFile(physicalPath, GENERIC_READ, (int)FileShare.Read | FILE_SHARE_WRITE, IntPtr.Zero, OPEN_EXISTING, 0, IntPtr.Zero))
+            using (SafeFileHandle driveHandle = NativeMethods.CreateFile(physicalPath, GENERIC_READ, FILE_SHARE_READ | FILE_SHARE_WRITE, IntPtr.Zero, OPEN_EXISTING, 0, IntPtr.Zero))
             {
                 // Win32Exception with no arguments takes the last Win32 error, so this reports why
                 // CreateFile failed.
