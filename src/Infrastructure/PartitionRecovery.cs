@@ -71,7 +71,7 @@ namespace Selridor.BareMachineRecovery.Infrastructure
             {
                 if (fileHandle.IsInvalid)
                 {
-                    Console.WriteLine($"Invalid Handle");
+                    Console.WriteLine("Invalid Handle");
                     throw new IOException("Invalid Handle");
                 }
 
