@@ -1,4 +1,4 @@
-/* Stands in for kernel32.dll and advapi32.dll on the stand-in Windows machine ($BMR_MACHINE, see STANDINS.md). */
+/* Stands in for kernel32.dll and advapi32.dll on the stand-in Windows machine ($BMR_MACHINE, see README.md). */
 #include <ctype.h>
 #include <errno.h>
 #include <fcntl.h>
@@ -36,7 +36,7 @@ static void u8(const WCHAR *w, char *o)
 static int pre(const char *s, const char *p) { return strncasecmp(s, p, strlen(p)) == 0; }
 static int letter(const char *s) { return isalpha((unsigned char)s[0]) && s[1] == ':'; }
 
-/* Windows name -> path in the machine folder (see STANDINS.md) */
+/* Windows name -> path in the machine folder (see README.md) */
 static void mpath(const char *s, char *o)
 {
     const char *m = getenv("BMR_MACHINE") ? getenv("BMR_MACHINE") : ".";

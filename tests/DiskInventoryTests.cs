@@ -10,7 +10,7 @@ using Xunit;
 namespace Selridor.BareMachineRecovery.Tests
 {
     /// <summary>
-    /// Jobs 1 to 3: listing disks and volumes, and saving and loading their inventories.
+    /// Listing disks and volumes, and saving and loading their inventories.
     /// </summary>
     public class DiskInventoryTests
     {

@@ -8,7 +8,7 @@ using Xunit;
 namespace Selridor.BareMachineRecovery.Tests
 {
     /// <summary>
-    /// Jobs 6 to 9: drive letters, restoring a volume's letter, labels and formatting.
+    /// Drive letters, restoring a volume's letter, labels and formatting.
     /// </summary>
     public class DriveHelperTests
     {

@@ -9,7 +9,7 @@ using Xunit;
 namespace Selridor.BareMachineRecovery.Tests
 {
     /// <summary>
-    /// Jobs 4 and 5: backing up partition tables and writing them back.
+    /// Backing up partition tables and writing them back.
     /// </summary>
     public class PartitionTableTests
     {

@@ -5,7 +5,7 @@ using Xunit;
 namespace Selridor.BareMachineRecovery.Tests
 {
     /// <summary>
-    /// Job 10: saving and restoring file permissions through icacls.exe.
+    /// Saving and restoring file permissions through icacls.exe.
     /// </summary>
     [System.Runtime.Versioning.UnsupportedOSPlatform("windows")]
     public class PermissionsTests

@@ -12,7 +12,7 @@ using Xunit;
 namespace Selridor.BareMachineRecovery.Tests
 {
     /// <summary>
-    /// Job 11: backing up a volume's files from a shadow copy, in full and then incrementally.
+    /// Backing up a volume's files from a shadow copy, in full and then incrementally.
     /// </summary>
     public class VolumeBackupTests
     {
