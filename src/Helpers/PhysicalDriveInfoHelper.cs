@@ -106,41 +106,7 @@ namespace Selridor.BareMachineRecovery.Helpers
             // A drive name such as "C:\" is stripped to "C:" and becomes the volume device path
             // \\.\C:. The trailing backslash has to go, because with it the path would name the
             // root directory rather than the volume.
-            string testName = "\\\\.\\" + strippedName;
-            using (var driveHandle = NativeMethods.CreateFile(testName, GENERIC_READ, FILE_SHARE_READ | FILE_SHARE_WRITE, IntPtr.Zero, OPEN_EXISTING, 0, IntPtr.Zero))
-            {
-                if (driveHandle.IsInvalid)
-                {
-                    System.Console.WriteLine(testName + " not valid");
-                    throw new ArgumentException("Invalide file handle");
-                }
-
-                VOLUME_DISK_EXTENTS diskExtents = new VOLUME_DISK_EXTENTS();
-                // The output buffer only has room for the structure as declared. If a volume spans
-                // more than one extent, the call fails, and only the disk of the first extent is
-                // ever returned.
-                uint diskExtentSize = (uint)Marshal.SizeOf(diskExtents);
-                // The native buffer is released on every path, including when an exception is thrown.
-                IntPtr pDiskExtent = Marshal.AllocHGlobal((int)diskExtentSize);
-                uint bytesReturned = 0;
-
-                try
-                {
-                    if (!NativeMethods.DeviceIoControl(
-                        driveHandle, IOCTL_VOLUME_GET_VOLUME_DISK_EXTENTS,
-                        IntPtr.Zero, 0, pDiskExtent, diskExtentSize, ref bytesReturned, IntPtr.Zero))
-                    {
-                        throw new ArgumentException("DeviceIoControl failure");
-                    }
-
-                    Marshal.PtrToStructure(pDiskExtent, diskExtents);
-                    return diskExtents.Extents.DiskNumber;
-                }
-                finally
-                {
-                    Marshal.FreeHGlobal(pDiskExtent);
-                }
-            }
+            return GetDiskNumber("\\\\.\\" + strippedName);
         }
 
         public static uint GetDiskNumber(string volumeGuid)
@@ -162,7 +128,11 @@ namespace Selridor.BareMachineRecovery.Helpers
                 }
 
                 VOLUME_DISK_EXTENTS diskExtents = new VOLUME_DISK_EXTENTS();
+                // The output buffer only has room for the structure as declared. If a volume spans
+                // more than one extent, the call fails, and only the disk of the first extent is
+                // ever returned.
                 uint diskExtentSize = (uint)Marshal.SizeOf(diskExtents);
+                // The native buffer is released on every path, including when an exception is thrown.
                 IntPtr pDiskExtent = Marshal.AllocHGlobal((int)diskExtentSize);
                 uint bytesReturned = 0;
 
